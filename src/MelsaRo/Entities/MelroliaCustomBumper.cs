@@ -213,6 +213,7 @@ public class MelroliaCustomBumper : Entity
             nodeProgress = new float[nodes.Length];
 
             currentNodeIndex = 1;
+            nextNode = 1;
 
             totalDistance = 0;
             float dist = 0;
