@@ -104,12 +104,15 @@ public class Run
     // core=F:MODE,... and setflag=F:NAME,... at frame F; frame 0 is before the bumper is added
     private void Schedule(int frame)
     {
-        foreach (string[] change in Arg("core", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(c => c.Split(':')))
-            if (int.Parse(change[0]) == frame)
-                Level.CoreMode = Enum.Parse<Session.CoreModes>(change[1]);
-        foreach (string[] change in Arg("setflag", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(c => c.Split(':')))
-            if (int.Parse(change[0]) == frame)
-                Level.Session.SetFlag(change[1]);
+        foreach (string mode in At("core", frame))
+            Level.CoreMode = Enum.Parse<Session.CoreModes>(mode);
+        foreach (string flag in At("setflag", frame))
+            Level.Session.SetFlag(flag);
+    }
+
+    private IEnumerable<string> At(string key, int frame)
+    {
+        return Arg(key, "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(change => change.Split(':')).Where(change => int.Parse(change[0]) == frame).Select(change => change[1]);
     }
 
     private static void Register(EverestModule module, string name)
