@@ -70,7 +70,8 @@ public class Run
         Vector2 from = Vector(Arg("from", "0,-14"));
         Input.MoveX.Value = int.Parse(Arg("hold", "0"));
         int every = int.Parse(Arg("every", "10"));
-        for (int frame = 1; frame <= int.Parse(Arg("frames", "120")); frame++)
+        int frames = int.Parse(Arg("frames", "120"));
+        for (int frame = 1; frame <= frames; frame++)
         {
             Schedule(frame);
             bool touch = touches.Contains(frame);
@@ -86,6 +87,7 @@ public class Run
             else
                 Player.Position = Bumper.Position + new Vector2(0, 10000);
             Level.Update();
+            string flags = string.Join(" ", Level.Session.Flags);
             if (touch)
             {
                 string line = $"frame {frame}: speed {Player.Speed} dashes {Player.Dashes} stamina {Player.Stamina} state {Player.StateMachine.State} autojump {Player.AutoJump} cooldown {new DynData<Player>(Player).Get("dashCooldownTimer")} freeze {Engine.FreezeTimer} dead {Player.Dead}";
@@ -93,11 +95,11 @@ public class Run
                     line += $" gravity {GravityHelperExports.GetPlayerGravity()}";
                 if (Mods.Contains("CommunalHelper"))
                     line += $" dream {DashStatesExt.Enabled.Contains(DashStates.Dream)}";
-                Out.WriteLine($"{line} sounds [{string.Join(" ", Audio.Played)}] flags [{string.Join(" ", Level.Session.Flags)}]");
+                Out.WriteLine($"{line} sounds [{string.Join(" ", Audio.Played)}] flags [{flags}]");
                 Audio.Played.Clear();
             }
             if (frame % every == 0)
-                Out.WriteLine($"frame {frame}: bumper {Bumper.X},{Bumper.Y} flags [{string.Join(" ", Level.Session.Flags)}]");
+                Out.WriteLine($"frame {frame}: bumper {Bumper.X},{Bumper.Y} flags [{flags}]");
         }
     }
 
