@@ -139,6 +139,7 @@ public class BumperTests
         string log = Log(Play("touch=1,40,80", "frames=80", "every=100", "oneTimeUse=true", "uses=2", "respawnTime=0.5"));
         Assert.Contains("frame 40: speed {X:0 Y:-280}", log);
         Assert.Contains("frame 80: speed {X:0 Y:0} dashes 0 stamina 0 state 7 autojump True cooldown 0.2 freeze 0 dead True", log);
+        Assert.True(Play("touch=1,10", "frames=10", "oneTimeUse=true").Player.Dead);
     }
 
     [Fact]

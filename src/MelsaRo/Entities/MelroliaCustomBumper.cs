@@ -306,7 +306,8 @@ public class MelroliaCustomBumper : Entity
     {
         base.Update();
         this.SceneAs<Level>().ZoomTo(new Vector2(160,90),2,1);
-        if (this.respawnTimer > 0f)
+        // with no respawn time the timer never runs, so a used bumper turns evil here
+        if (this.respawnTimer > 0f || this.used && !this.fireMode && this.respawnTime <= 0f)
         {
             if (this.respawnTimer <= 0.2f && this.used)
             {
