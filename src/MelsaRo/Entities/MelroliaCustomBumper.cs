@@ -332,10 +332,10 @@ public class MelroliaCustomBumper : Entity
         }
         else if (base.Scene.OnInterval(0.05f))
         {
-            float num = Calc.NextAngle(Calc.Random);
-            float dir = fireMode ? -((float)Math.PI)/2 : num;
+            float angle = Calc.NextAngle(Calc.Random);
+            float dir = fireMode ? -((float)Math.PI)/2 : angle;
             float d = fireMode ? 12 : 8;
-            base.SceneAs<Level>().Particles.Emit(this.ambienceParticle, 1, this.Center + Calc.AngleToVector(num, d), Vector2.One * 2f, dir);
+            base.SceneAs<Level>().Particles.Emit(this.ambienceParticle, 1, this.Center + Calc.AngleToVector(angle, d), Vector2.One * 2f, dir);
         }
 
         if (resetFlag)
@@ -689,21 +689,21 @@ public class MelroliaCustomBumper : Entity
     public void MoveH(float moveH)
     {
         movementCounter.X += moveH;
-        int num = (int)Math.Round(movementCounter.X);
-        if (num != 0)
+        int move = (int)Math.Round(movementCounter.X);
+        if (move != 0)
         {
-            movementCounter.X -= num;
-            MoveHExact(num);
+            movementCounter.X -= move;
+            MoveHExact(move);
         }
     }
     public void MoveV(float moveV)
     {
         movementCounter.Y += moveV;
-        int num = (int)Math.Round(movementCounter.Y);
-        if (num != 0)
+        int move = (int)Math.Round(movementCounter.Y);
+        if (move != 0)
         {
-            movementCounter.Y -= num;
-            MoveVExact(num);
+            movementCounter.Y -= move;
+            MoveVExact(move);
         }
     }
 
