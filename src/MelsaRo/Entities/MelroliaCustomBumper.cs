@@ -474,7 +474,7 @@ public class MelroliaCustomBumper : Entity
         vector.X = 0f;
         vector.Y = -1f;
     }
-    else if ((double)d <= 0.65 && (double)d >= -0.55)
+    else if (d <= 0.65 && d >= -0.55)
     {
         vector.Y = 0f;
         vector.X = Math.Sign(vector.X);
@@ -491,7 +491,7 @@ public class MelroliaCustomBumper : Entity
         player.Speed.Y = Math.Min(-150f, player.Speed.Y);
         player.AutoJump = true;
     }
-    if ((double)player.Speed.X != 0.0)
+    if (player.Speed.X != 0f)
         {
             if (Input.MoveX.Value == Math.Sign(player.Speed.X))
             {
@@ -500,7 +500,7 @@ public class MelroliaCustomBumper : Entity
             }
             else
             {
-                playerData.Set("explodeLaunchBoostTimer", (float)0.01);
+                playerData.Set("explodeLaunchBoostTimer", 0.01f);
                 playerData.Set("explodeLaunchBoostSpeed", player.Speed.X * 1.2f);
             }
         }
@@ -532,7 +532,7 @@ public class MelroliaCustomBumper : Entity
                     Vector2 direction = Calc.SafeNormalize(player.Speed);
                     float speedBeforeCorrectionScalar = speedBeforeCorrection.Length();
                     Vector2 speedAfterCorrection = new Vector2(player.Speed.X * 1.2f, player.Speed.Y);
-                    length *= (float)Math.Tanh((float)(length / 500));
+                    length *= (float)Math.Tanh(length / 500);
                     player.Speed = Vector2.Multiply(direction, speedBeforeCorrectionScalar + length);
                     if ((float)playerData.Get("explodeLaunchBoostTimer") > 0.0)
                     {
