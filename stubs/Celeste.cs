@@ -69,6 +69,7 @@ public class Session
 
 public class Player : Entity
 {
+    public const int StLaunch = 7;
     public Vector2 Speed;
     public bool AutoJump;
     public int Dashes;

@@ -515,7 +515,7 @@ public class MelroliaCustomBumper : Entity
     }
     playerData.Set("dashCooldownTimer", dashCooldown);
     
-    player.StateMachine.State = 7;
+    player.StateMachine.State = Player.StLaunch;
     
     if (conserveMomentum)
     {
